@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace IHM_RMT.ViewModels
+{
+    /// <summary>
+    /// Severity of a log entry, from neutral through good to bad.
+    /// </summary>
+    public enum LogLevel
+    {
+        Neutral,
+        Good,
+        Bad
+    }
+}
