@@ -23,6 +23,8 @@ using IHM_RMT.Documents;
 
 namespace IHM_RMT.ViewModels
 {
+	using MigraDoc = MigraDocCore;
+
 	public class MainViewModel : INotifyPropertyChanged
 	{
 		// Ref to MainWindow
@@ -604,6 +606,9 @@ namespace IHM_RMT.ViewModels
 			CycleTimer.Tick += new EventHandler(this.dispatcherTimer_Cycle);
 			CycleTimer.Interval = new TimeSpan(0, 0, 15);
 
+			// source d'images de MigraDoc, nécessaire au logo du rapport
+			MigraDoc.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl = new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+
 			// images des diodes d'état
 			ComStatus = RedStatus;
 			CycleStatus = RedStatus;
@@ -1035,7 +1040,7 @@ namespace IHM_RMT.ViewModels
 				}
 				Resources res = new Resources();
 				res.InitializeComponent();
-				MigraDoc.DocumentObjectModel.Shapes.Image img = headerMessage.AddImage(path);
+				MigraDoc.DocumentObjectModel.Shapes.Image img = headerMessage.AddImage(MigraDoc.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromFile(path));
 				img.Width = "1cm";
 				img.LockAspectRatio = true;
 

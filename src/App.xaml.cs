@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IHM_RMT
+{
+    public partial class App : Application
+    {
+    }
+}
