@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using IHM_RMT.ViewModels;
 
@@ -9,6 +10,18 @@ namespace IHM_RMT
         {
             InitializeComponent();
             DataContext = viewModel;
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        // La fenêtre est masquée au lieu d'être fermée, pour que le prochain ShowDialog fonctionne.
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            e.Cancel = true;
+            Hide();
         }
     }
 }
