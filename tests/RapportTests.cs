@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using IHM_RMT.Documents;
 using Xunit;
