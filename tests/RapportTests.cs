@@ -68,6 +68,7 @@ namespace IHM_RMT.Tests
             Assert.Equal("Appareil de mesure RMT 3 Version 2.4", rapport.Header.Version);
             Assert.Equal("Tensions injectées entre phases", rapport.Header.InjectedVoltage);
             Assert.Equal("Tensions mesurées entre phases", rapport.Header.MeasuredVoltage);
+            Assert.Matches(@"^\d{2}/\d{2}/\d{2} à \d{2}:\d{2}:\d{2}$", rapport.Header.CreationDate);
         }
 
         [Theory]

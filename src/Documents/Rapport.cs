@@ -63,7 +63,7 @@ namespace IHM_RMT.Documents
             strArray = lines[index].Split(new char[] { 'V' });
             // The device ratio is the text after the last 'V' on the matching line.
             rapport.Header.DeviceRatio = strArray[strArray.Length - 1].Trim().Replace('?', 'é');
-            rapport.Header.CreationDate = DateTime.Now.ToString("dd/MM/yy à HH/mm:ss");
+            rapport.Header.CreationDate = DateTime.Now.ToString("dd/MM/yy à HH:mm:ss");
             index = GetIndexOfText(lines, "Appareil de mesure");
             rapport.Header.Version = lines[index].Trim();
             index = GetIndexOfText(lines, "Version");

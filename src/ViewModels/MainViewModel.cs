@@ -1117,9 +1117,9 @@ namespace IHM_RMT.ViewModels
 
 				// Empty fields are replaced by "0" before decimal.Parse, which would throw on an
 				// empty string. The change is written back to Device.
-				Device.Primary = (Device.Primary == string.Empty) ? "0" : Device.Primary;
-				Device.Secondary = (Device.Secondary == string.Empty) ? "0" : Device.Secondary;
-				Device.Power = (Device.Power == string.Empty) ? "0" : Device.Power;
+				Device.Primary = string.IsNullOrEmpty(Device.Primary) ? "0" : Device.Primary;
+				Device.Secondary = string.IsNullOrEmpty(Device.Secondary) ? "0" : Device.Secondary;
+				Device.Power = string.IsNullOrEmpty(Device.Power) ? "0" : Device.Power;
 
 				paragraph.AddText("Rapport : ");
 				// decimal.Parse uses the current culture, so the separator typed by the user must
