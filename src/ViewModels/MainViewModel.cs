@@ -1711,8 +1711,8 @@ namespace IHM_RMT.ViewModels
 			Compatibility.Regleur = true;
 			Compatibility.Resistance = true;
 
-			// Six entries per column, indexed by the Idx_ constants below; "0" keeps
-			// UpdateCompat's parsing from failing on a fresh setup.
+			// Six entries per column, indexed by the Idx_ constants below, each "0" on a fresh
+			// setup.
 			Compatibility.Premiere = new string[] { "0", "0", "0", "0", "0", "0" };
 			Compatibility.Mediane = new string[] { "0", "0", "0", "0", "0", "0" };
 			Compatibility.Derniere = new string[] { "0", "0", "0", "0", "0", "0" };
@@ -1768,34 +1768,34 @@ namespace IHM_RMT.ViewModels
 		}
 
 		/// <summary>
-		/// double.Parse throws on an empty or non-numeric cell, which stops the compatibility
-		/// check.
+		/// An empty or non-numeric cell reads as 0, as in ShowCompat, which reports a point whose
+		/// values come out 0 or not finite as NOK and hides it.
 		/// </summary>
 		private void UpdateCompat(object param)
 		{
 			// read first column
 			double[] valf = new double[6];
-			valf[Idx_primaire] = double.Parse(Compatibility.Premiere[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valf[Idx_secondaire] = double.Parse(Compatibility.Premiere[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valf[Idx_courtcircuit] = double.Parse(Compatibility.Premiere[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valf[Idx_puissance] = double.Parse(Compatibility.Premiere[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valf[Idx_resistance] = double.Parse(Compatibility.Premiere[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
+			double.TryParse(Compatibility.Premiere[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valf[Idx_primaire]);
+			double.TryParse(Compatibility.Premiere[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valf[Idx_secondaire]);
+			double.TryParse(Compatibility.Premiere[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valf[Idx_courtcircuit]);
+			double.TryParse(Compatibility.Premiere[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valf[Idx_puissance]);
+			double.TryParse(Compatibility.Premiere[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valf[Idx_resistance]);
 
 			// read middle column
 			double[] valm = new double[6];
-			valm[Idx_primaire] = double.Parse(Compatibility.Mediane[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valm[Idx_secondaire] = double.Parse(Compatibility.Mediane[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valm[Idx_courtcircuit] = double.Parse(Compatibility.Mediane[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valm[Idx_puissance] = double.Parse(Compatibility.Mediane[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			valm[Idx_resistance] = double.Parse(Compatibility.Mediane[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
+			double.TryParse(Compatibility.Mediane[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valm[Idx_primaire]);
+			double.TryParse(Compatibility.Mediane[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valm[Idx_secondaire]);
+			double.TryParse(Compatibility.Mediane[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valm[Idx_courtcircuit]);
+			double.TryParse(Compatibility.Mediane[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valm[Idx_puissance]);
+			double.TryParse(Compatibility.Mediane[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valm[Idx_resistance]);
 
 			// read final column
 			double[] vall = new double[6];
-			vall[Idx_primaire] = double.Parse(Compatibility.Derniere[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			vall[Idx_secondaire] = double.Parse(Compatibility.Derniere[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			vall[Idx_courtcircuit] = double.Parse(Compatibility.Derniere[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			vall[Idx_puissance] = double.Parse(Compatibility.Derniere[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
-			vall[Idx_resistance] = double.Parse(Compatibility.Derniere[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture);
+			double.TryParse(Compatibility.Derniere[Idx_primaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out vall[Idx_primaire]);
+			double.TryParse(Compatibility.Derniere[Idx_secondaire].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out vall[Idx_secondaire]);
+			double.TryParse(Compatibility.Derniere[Idx_courtcircuit].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out vall[Idx_courtcircuit]);
+			double.TryParse(Compatibility.Derniere[Idx_puissance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out vall[Idx_puissance]);
+			double.TryParse(Compatibility.Derniere[Idx_resistance].Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out vall[Idx_resistance]);
 
 			// A zero secondary gives infinity or NaN here, which ResultFromValues then reports as
 			// NOK.
