@@ -434,11 +434,10 @@ namespace IHM_RMT.ViewModels
 			int eol = ReceivedMesureText.IndexOf("\r");
 
 			// EOL found
-			if ((eol >= 0) && (ReceivedMesureText.Length > 0))
+			while ((eol >= 0) && (ReceivedMesureText.Length > 0))
 			{
-				// The line taken keeps its trailing carriage return, and only one line is handled
-				// per call; any further complete lines stay buffered until the next chunk of data
-				// arrives.
+				// The line taken keeps its trailing carriage return; every complete line of the
+				// chunk is handled in turn, and an unfinished one stays buffered.
 				string line = ReceivedMesureText.Substring(0, eol + 1);
 				ReceivedMesureText = ReceivedMesureText.Remove(0, eol + 1);
 
@@ -462,6 +461,7 @@ namespace IHM_RMT.ViewModels
 					}
 					OnPropertyChanged("MesuredValues");
 				}
+				eol = ReceivedMesureText.IndexOf("\r");
 			}
 		}
 
