@@ -1561,6 +1561,11 @@ namespace IHM_RMT.ViewModels
 			SerialReceiver = new Action<string>(MesureReceiver);
 			// Example message: "MTS,2" for simple voltages on phase 2.
 			string msg = string.Format("MT{0},{1}", SelectedVoltageType, PhaseFromRadioButtons());
+			// Old readings are cleared and the line buffer emptied before the send, so a reply
+			// that arrives while the send returns is not wiped.
+			Array.Clear(MesuredValues, 0, 7);
+			OnPropertyChanged("MesuredValues");
+			ReceivedMesureText = string.Empty;
 
 			// envoi commande et maj UI
 			if (WriteCom(msg + "\r"))
@@ -1568,11 +1573,6 @@ namespace IHM_RMT.ViewModels
 				DebugLog("Envoi de la commande " + msg, LogLevel.Good);
 				MeasureStatus = GreenStatus;
 				OnPropertyChanged("MeasureStatus");
-				// Old readings are cleared and the line buffer emptied only after a successful
-				// send, so a failed send leaves the display unchanged.
-				Array.Clear(MesuredValues, 0, 7);
-				OnPropertyChanged("MesuredValues");
-				ReceivedMesureText = string.Empty;
 				AllowSerial = false;
 				OnPropertyChanged("AllowSerial");
 				AllowARM = true;
