@@ -1660,8 +1660,8 @@ namespace IHM_RMT.ViewModels
 			Nullable<bool> result = dlg.ShowDialog();
 			if (result == true)
 			{
-				// A file that does not deserialize is silently ignored and the current setup kept,
-				// though change notifications are still raised.
+				// A file that does not deserialize is reported and the current setup kept, though
+				// change notifications are still raised.
 				var filecontent = File.ReadAllText(dlg.FileName);
 				var ser = new JavaScriptSerializer();
 				try
@@ -1673,8 +1673,9 @@ namespace IHM_RMT.ViewModels
 					Device = info.Device;
 					Compatibility = info.Compatibility;
 				}
-				catch(Exception)
+				catch(Exception ex)
 				{
+					DebugLog("Chargement impossible : " + ex.Message, LogLevel.Bad);
 				}
 				OnPropertyChanged("Creator");
 				OnPropertyChanged("Device");
