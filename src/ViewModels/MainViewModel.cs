@@ -1030,8 +1030,9 @@ namespace IHM_RMT.ViewModels
 				// logo
 				System.IO.Stream strm = GetStreamFromResource("IHM_RMT.Resources.logo_bleu.png");
 				// MigraDoc adds images by file path, so the embedded logo is first copied to a
-				// temporary file.
+				// temporary file, deleted once the PDF is saved.
 				string path = Path.GetTempFileName();
+				using (strm)
 				using (FileStream stream = File.OpenWrite(path))
 				{
 					strm.Seek(0, SeekOrigin.Begin);
@@ -1530,6 +1531,7 @@ namespace IHM_RMT.ViewModels
 				pdf.PrepareRenderPages();
 				pdf.RenderDocument();
 				pdf.PdfDocument.Save(fileName);
+				File.Delete(path);
 				// Opens the saved PDF with the program associated with the file type.
 				Process.Start(fileName);
 			}
