@@ -90,24 +90,24 @@ namespace IHM_RMT.Documents
                 // Rows with fewer than eight fields are headers or blanks and are skipped.
                 if (strArray.Length >= 8)
                 {
-                    int phase1 = int.Parse(strArray[0]);
-                    int phase2 = int.Parse(strArray[1]);
+                    int position = int.Parse(strArray[0]);
+                    int phase = int.Parse(strArray[1]);
                     decimal voltage1 = decimal.Parse(strArray[2]);
                     decimal voltage2 = decimal.Parse(strArray[3]);
                     // Indexed as [position - 1][phase - 1]; both numbers must be 1-based and
                     // within the allocated range.
-                    rapport.Ratio.Entries[phase1 - 1][phase2 - 1] = voltage1 / voltage2;
+                    rapport.Ratio.Entries[position - 1][phase - 1] = voltage1 / voltage2;
 
                     #region ADAPTE PRIMAIRE
                     // Converts between line and phase voltage: injecting between phases and
                     // measuring to neutral divides by √3, the reverse multiplies by √3.
                     if (rapport.Header.InjectedVoltage.Contains("entre phases") && rapport.Header.MeasuredVoltage.Contains("entre neutre"))
                     {
-                        rapport.Ratio.Entries[phase1 - 1][phase2 - 1] /= (decimal)Math.Sqrt(3d);
+                        rapport.Ratio.Entries[position - 1][phase - 1] /= (decimal)Math.Sqrt(3d);
                     }
                     else if (rapport.Header.InjectedVoltage.Contains("entre neutre") && rapport.Header.MeasuredVoltage.Contains("entre phases"))
                     {
-                        rapport.Ratio.Entries[phase1 - 1][phase2 - 1] *= (decimal)Math.Sqrt(3d);
+                        rapport.Ratio.Entries[position - 1][phase - 1] *= (decimal)Math.Sqrt(3d);
                     }
                     #endregion
                     // Courant à vide.
@@ -116,9 +116,9 @@ namespace IHM_RMT.Documents
                     // MiddlePosition, which ends at the last such row's position.
                     if (double.TryParse(strArray[4], out emptyCurrent))
                     {
-                        rapport.Current.EmptyCurrent[phase2 - 1] = emptyCurrent;
+                        rapport.Current.EmptyCurrent[phase - 1] = emptyCurrent;
                         rapport.Frequency += decimal.Parse(strArray[strArray.Length - 1]);
-                        rapport.MiddlePosition = phase1;
+                        rapport.MiddlePosition = position;
                     }
 
                     // Angle de déphasage
@@ -127,17 +127,17 @@ namespace IHM_RMT.Documents
                     {
                         // Angle in degrees, shifted from (-180, 180] into [0, 360); for example, x
                         // = 0 and y = -1 give 270.
-                        rapport.Current.Angles[(phase2) - 1] = Math.Atan2(y, x) * 180d / Math.PI;
-                        if (rapport.Current.Angles[(phase2) - 1] < 0d)
+                        rapport.Current.Angles[phase - 1] = Math.Atan2(y, x) * 180d / Math.PI;
+                        if (rapport.Current.Angles[phase - 1] < 0d)
                         {
-                            rapport.Current.Angles[(phase2) - 1] += 360d;
+                            rapport.Current.Angles[phase - 1] += 360d;
                         }
                     }
                 }
             }
 
             // Divides by three on the assumption that exactly three rows carried a frequency.
-            rapport.Frequency /= (decimal)3;
+            rapport.Frequency /= 3;
             beginIndex = GetIndexOfText(lines, "MESURES EN COURT CIRCUIT:") + 3;
             endIndex = lines.Length;
             length = endIndex - beginIndex;
