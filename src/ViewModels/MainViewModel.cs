@@ -1263,12 +1263,12 @@ namespace IHM_RMT.ViewModels
 				col2 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
 				col2.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
 				col2.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-				var col3b = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
-				col3b.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-				col3b.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-				var col4b = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
-				col4b.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-				col4b.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+				col3 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
+				col3.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+				col3.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+				col4 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
+				col4.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+				col4.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
 
 				// header
 				row = table.AddRow();
@@ -1384,15 +1384,15 @@ namespace IHM_RMT.ViewModels
 				col2 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
 				col2.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
 				col2.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-				var col3c = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
-				col3c.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-				col3c.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-				var col4c = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
-				col4c.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-				col4c.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-				var col5c = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
-				col5c.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-				col5c.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+				col3 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
+				col3.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+				col3.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+				col4 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
+				col4.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+				col4.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+				var col5 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4));
+				col5.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+				col5.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
 
 				// header
 				row = table.AddRow();
@@ -1422,15 +1422,15 @@ namespace IHM_RMT.ViewModels
 
 					// Divides by the average current, so an all-zero row raises
 					// DivideByZeroException and the report is not saved.
-					decimal lowVal = (entry[0] + entry[1] + entry[2]) / 3;
-					row.Cells[4].AddParagraph(string.Format("{0:f2}", lowVal));
+					decimal meanCurrent = (entry[0] + entry[1] + entry[2]) / 3;
+					row.Cells[4].AddParagraph(string.Format("{0:f2}", meanCurrent));
 					if (rapport.Header.InjectedVoltage.Contains("entre phases"))
 					{
 						// Changes the entry in place, so the value inside rapport is divided by √3
 						// for phase-to-phase injection. For example 400 becomes about 230.9.
 						entry[3] /= (decimal)Math.Sqrt(3);
 					}
-					row.Cells[5].AddParagraph(string.Format("{0:f1}", entry[3] / lowVal));
+					row.Cells[5].AddParagraph(string.Format("{0:f1}", entry[3] / meanCurrent));
 				}
 
 				paragraph = section.AddParagraph();
@@ -1472,9 +1472,9 @@ namespace IHM_RMT.ViewModels
 					col2 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
 					col2.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
 					col2.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
-					var col3d = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
-					col3d.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
-					col3d.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
+					col3 = table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(3));
+					col3.Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+					col3.RightPadding = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1);
 
 					// header
 					row = table.AddRow();
