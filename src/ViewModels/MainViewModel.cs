@@ -500,9 +500,9 @@ namespace IHM_RMT.ViewModels
 		static string GreenStatus = "/Resources/green_light.png";
 		static string RedStatus = "/Resources/red_light.png";
 
-		private static Brush neutralBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 211, 211, 211)); // LightGray
-		private static Brush goodBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 144, 238, 144)); // PaleGreen
-		private static Brush badBrush =   new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 205, 92, 92)); // IndianRed
+		private static Brush neutralBrush = new SolidColorBrush(Colors.LightGray);
+		private static Brush goodBrush = new SolidColorBrush(Colors.LightGreen);
+		private static Brush badBrush = new SolidColorBrush(Colors.IndianRed);
 		/// <summary>
 		/// Must be called on the UI thread because it writes to the MainWindow label directly.
 		/// </summary>
