@@ -155,7 +155,7 @@ namespace IHM_RMT.ViewModels
 				if (_saveCapture == null)
 				{
 					_saveCapture = new RelayCommand(
-						param => SaveFileDialog(param, TxtExtension, TxtFilter, param2 => ExportEventCsv(param2)),
+						param => SaveFileDialog(param, TxtExtension, TxtFilter, param2 => ExportCycleText(param2)),
 						param => true
 					);
 				}
@@ -790,10 +790,9 @@ namespace IHM_RMT.ViewModels
 		}
 
 
-		private void ExportEventCsv(string fileName)
+		private void ExportCycleText(string fileName)
 		{
-			// Overwrites an existing file, and writes the raw cycle text as received, with no CSV
-			// conversion despite the method name.
+			// Overwrites an existing file, and writes the raw cycle text as received.
 			StreamWriter stream = new StreamWriter(File.Create(fileName), System.Text.Encoding.UTF8);
 			stream.Write(ReceivedCycleText);
 			stream.Close();
