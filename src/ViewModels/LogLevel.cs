@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace IHM_RMT.ViewModels
 {
     /// <summary>

@@ -470,7 +470,7 @@ namespace IHM_RMT.ViewModels
 		{
 			// Marshalled to the UI dispatcher because it touches the text box and the timer, and
 			// the data arrives on the serial receive thread.
-			_dispatcher.Invoke((Action)(() =>
+			_dispatcher.Invoke(() =>
 			{
 				// Stopping then starting restarts the 15 second countdown, so the cycle is taken
 				// as finished only after 15 seconds with no new data.
@@ -481,7 +481,7 @@ namespace IHM_RMT.ViewModels
 				// Autoscroll
 				MainWindow.CycleTBox.CaretIndex = MainWindow.CycleTBox.Text.Length;
 				MainWindow.CycleTBox.ScrollToEnd();
-			}));
+			});
 		}
 
 		/// <summary>
@@ -960,7 +960,6 @@ namespace IHM_RMT.ViewModels
 		public static Stream GetStreamFromResource(string path)
 		{
 			var assembly = Assembly.GetExecutingAssembly();
-			var resources = assembly.GetManifestResourceNames();
 			var stream = assembly.GetManifestResourceStream(path);
 			return stream;
 		}
